@@ -1,5 +1,4 @@
 using Google.Protobuf;
-using DebugProperties;
 using System.Collections.Generic;
 using System;
 using System.Linq;
@@ -21,15 +20,11 @@ using Velletra.Comm.Prop;
 using Velletra.Comm.Prop.ContainerContext;
 using Velletra.Comm.Prop.Gen;
 using Velletra.Comm.Prop.SystemProperties;
-using Velletra.Csi.Comm.LiveTypes;
 using Velletra.HoloScript.AuthoritySys;
 using Velletra.HoloScript.Environment;
-using Velletra.HoloScript.HoloLang;
-using Velletra.HoloScript.PropMod;
 using Velletra.HoloScript.RoomScriptingSystem;
 using Velletra.LiveRoomSystem.LiveObjectManagement;
 using Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers;
-using Velletra.LiveRoomSystem.NotifyEvents;
 using Velletra.LiveRoomSystem.Systems;
 using Velletra.RtcCommon;
 

@@ -1,18 +1,11 @@
-using Velletra.Base.Logging;
 using Velletra.Base.Scheduler;
 using Velletra.Base.Settings;
 using Velletra.Comm;
-using Velletra.Comm.Async;
 using Velletra.Comm.Comm;
 using Velletra.Comm.Comm.NotifyApi;
-using Velletra.Comm.ContextualCommon;
-using Velletra.HoloScript.Elements.Behaviors;
-using Velletra.HoloScript.Elements.LocalGameState;
-using Velletra.HoloScript.Elements.RayTests;
 using Velletra.HoloScript.Environment;
 using Velletra.LiveRoomSystem.GameEngineConnector;
 using Velletra.LiveRoomSystem.LiveObjectManagement;
-using Environment = Velletra.HoloScript.Environment.Environment;
 using System;
 using Velletra.Comm.Content;
 

@@ -3,8 +3,7 @@ using Velletra.Comm.LiveJournal;
 using Velletra.Comm.Comm.LiveApi;
 using Velletra.LiveRoomSystem.LiveObjectManagement;
 using Velletra.Base.Settings;
-using Velletra.Comm.Comm.LiveTypes.ResponseLiveContent.Types.V1.Types;
-using Velletra.Comm.Comm.LiveTypes.ResponseLivePropertyCapabilities.Types.V1.Types;
+using static Velletra.Comm.Comm.LiveTypes.ResponseLivePropertyCapabilities.Types.V1.Types;
 using Google.Protobuf.Collections;
 
 namespace Velletra.LiveRoomSystem

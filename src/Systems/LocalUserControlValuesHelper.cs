@@ -3,10 +3,10 @@ using Velletra.Comm;
 using Velletra.Comm.Comm.LiveApi;
 using Velletra.Comm.Prop;
 using Velletra.Comm.Prop.JournalInterop;
-using Velletra.Comm.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Numerics;
+using TransformProp = Velletra.Comm.Prop.TransformProp;
 using OpDefinition = Velletra.Comm.Comm.LocalTypes.OpDefinition<Velletra.Comm.Prop.JournalInterop.PropertyRef, Velletra.Comm.Prop.JournalInterop.PropertyRefOrValue>;
 
 namespace Velletra.LiveRoomSystem.Systems

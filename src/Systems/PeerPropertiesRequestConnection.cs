@@ -3,17 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Velletra.Base.Collections;
-using Velletra.Base.Comm;
 using Velletra.Base.Core;
-using Velletra.Base.Identifiers;
 using Velletra.Base.Math;
 using Velletra.Base.Settings;
 using Velletra.Comm.Comm.Converter;
 using Velletra.Comm.Comm.LiveApi;
 using Velletra.Comm.Comm.LiveTypes;
 using Velletra.Comm.Comm.LocalTypes;
-using Velletra.Comm.Engine.Events;
-using Velletra.Comm.Engine.Events.AoeScope;
 using Velletra.Comm.Prop;
 using Velletra.Comm.Prop.BoolProp;
 using Velletra.Comm.Prop.ColorProp;
@@ -24,7 +20,6 @@ using Velletra.Comm.Prop.ScalarProp;
 using Velletra.Comm.Prop.StringProp;
 using Velletra.Comm.Prop.TransformProp;
 using Velletra.Comm.Prop.VectorProp;
-using Velletra.HoloScript.Objects.Types.Vector;
 using Velletra.RtcCommon;
 
 namespace Velletra.LiveRoomSystem.Systems;
@@ -80,7 +75,7 @@ public class PeerPropertiesRequestConnection : IDisposable
         // stored, so at most one awaiter per subid is ever live.
         if (requestAwaiters.TryGetValue(subid, out var awaiter)) awaiter.SetCanceled();
 
-        requestAwaiters[subid] = new TaskCompletionSource<bool>();
+        var completion = requestAwaiters[subid] = new TaskCompletionSource<bool>();
 
         // The subid is recorded before sending, so Release and Dispose know to close this request.
         activeSubids.Insert(subid);
@@ -104,13 +99,14 @@ public class PeerPropertiesRequestConnection : IDisposable
                     }
             }
         }, connectionId);
+        await completion.Task;
     }
 
     public async Task RequestPath(string subid, string propertypath)
     {
         if (requestAwaiters.TryGetValue(subid, out var awaiter)) awaiter.SetCanceled();
 
-        requestAwaiters[subid] = new TaskCompletionSource<bool>();
+        var completion = requestAwaiters[subid] = new TaskCompletionSource<bool>();
 
         activeSubids.Insert(subid);
         comm.SendPeerMessage(new UserToUserMessage
@@ -134,13 +130,14 @@ public class PeerPropertiesRequestConnection : IDisposable
                     }
             }
         }, connectionId);
+        await completion.Task;
     }
 
     public async Task RequestTreeAndTypes(string subid)
     {
         if (requestAwaiters.TryGetValue(subid, out var awaiter)) awaiter.SetCanceled();
 
-        requestAwaiters[subid] = new TaskCompletionSource<bool>();
+        var completion = requestAwaiters[subid] = new TaskCompletionSource<bool>();
 
         activeSubids.Insert(subid);
         comm.SendPeerMessage(new UserToUserMessage
@@ -171,6 +168,7 @@ public class PeerPropertiesRequestConnection : IDisposable
                     }
             }
         }, connectionId);
+        await completion.Task;
     }
 
     public void Release(string subid)

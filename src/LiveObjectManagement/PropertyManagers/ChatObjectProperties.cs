@@ -11,7 +11,6 @@ using Velletra.Comm.Prop.Meta;
 using Velletra.Comm.Prop.Path;
 using Velletra.Comm.Prop.StringProp;
 using Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers;
-using Velletra.Utilities;
 using Google.Protobuf.WellKnownTypes;
 
 namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers

@@ -1,7 +1,5 @@
 using Velletra.Comm;
-using Velletra.Comm.Boxes;
 using Velletra.Comm.Comm.NotifyApi;
-using Velletra.Comm.CommFactory;
 using Velletra.Comm.Prop;
 using Velletra.Comm.Prop.ContainerContext;
 using Velletra.Comm.Prop.JournalInterop;
@@ -35,9 +33,8 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
         
         public void SetNotifyDataObject(INotifyDataObject indo)
         {
-            // If indo.Metadata is null the sum comes out null, and the comparison with 0 then
-            // gives false, so no metadata property is defined, whatever the holo count is.
-            var combinedCount = (indo.HoloMetadata.Value?.Metadata?.Count ?? 0) + indo.Metadata?.Count;
+            // A missing metadata collection counts 0.
+            var combinedCount = (indo.HoloMetadata.Value?.Metadata?.Count ?? 0) + (indo.Metadata?.Count ?? 0);
             if (combinedCount > 0)
             {
                 this.DisposeAlso(PropContainer.DefineJsonProperty("metadata", JsonObjectHelpers.MetadatasToJsonObject(indo.HoloMetadata.Value?.Metadata, indo.Metadata), PropertyDefs.Objects_Metadata_Meta));

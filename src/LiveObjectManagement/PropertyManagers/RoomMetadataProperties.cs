@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Velletra.Comm;
 using Velletra.Comm.Comm.LiveTypes;
 using Velletra.Comm.Comm.NotifyApi;
-using Velletra.Comm.CommFactory;
 using Velletra.Comm.Prop;
 using Velletra.Comm.Prop.JournalInterop;
 using Velletra.Comm.Prop.Meta;

@@ -22,6 +22,7 @@ using Velletra.Holo;
 using Velletra.Holo.HoloComponents;
 using Velletra.LiveRoomSystem.GameEngineConnector;
 using static Velletra.Holo.HoloComponents.LightHoloComponent;
+using BoolProp = Velletra.Comm.Prop.BoolProp;
 
 namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers.ContentObjectTypeManagers
 {
@@ -462,8 +463,8 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers.Conten
                     // Spot angle properties exist only while lightType is Spot; any other value
                     // disposes them and nulls the handles so a later switch back to Spot defines
                     // them afresh instead of disposing twice.
-                    spotAngleOuterDef = container.DefineScalarProperty("spotAngleOuterDegrees", c.SpotAngleInner, PropertyDefs.Objects_SpotAngleOuterDegrees_Meta);
-                    spotAngleInnerDef = container.DefineScalarProperty("spotAngleInnerDegrees", c.SpotAngleOuter, PropertyDefs.Objects_SpotAngleInnerDegrees_Meta);
+                    spotAngleOuterDef = container.DefineScalarProperty("spotAngleOuterDegrees", c.SpotAngleOuter, PropertyDefs.Objects_SpotAngleOuterDegrees_Meta);
+                    spotAngleInnerDef = container.DefineScalarProperty("spotAngleInnerDegrees", c.SpotAngleInner, PropertyDefs.Objects_SpotAngleInnerDegrees_Meta);
                 }
                 else
                 {
