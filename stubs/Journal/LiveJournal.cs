@@ -56,7 +56,7 @@ namespace Velletra.Comm.LiveJournal
         }
 
         /// <summary>The latest server time noted (from a load's start, an operation or a transient).</summary>
-        public DateTime? ServerTime { get; private set; }
+        private DateTime? ServerTime { get; set; }
 
         public ObjectCreationReceiver GetObjectCreationReciever() => creations;
 
@@ -105,7 +105,7 @@ namespace Velletra.Comm.LiveJournal
         /// <summary>Applies a transient property update; it is not tracked, so loads and clears leave it alone.</summary>
         public void RecvTransient(TransientEntry entry)
         {
-            if (entry?.PropertyUpdate != null) AssignProperty(entry.PropertyUpdate, entry.ConnId);
+            if (entry?.PropertyUpdate != null) AssignProperty(entry.PropertyUpdate, entry.ConnId, false);
         }
 
         public void ClearAll()
@@ -157,7 +157,7 @@ namespace Velletra.Comm.LiveJournal
         }
 
         /// <summary>Assigns the update's value to the property at its path; returns the tracking key, or null if dropped.</summary>
-        private string AssignProperty(PropertyUpdateOp op, string connId)
+        private string AssignProperty(PropertyUpdateOp op, string connId, bool track = true)
         {
             var id = new PropertyId(NormalizePath(op.PropertyPath));
             string path = id.ToString(), name = id.MainId();
@@ -176,7 +176,7 @@ namespace Velletra.Comm.LiveJournal
                 IGenerator<JsonObject> g => Assign(container.GetJsonProperty(name), assignId, op.Priority, g),
                 _ => null
             };
-            if (clear == null) return null;
+            if (clear == null || !track) return null;
             string key = path + "\n" + assignId;
             assignments[key] = (path, clear);
             return key;
@@ -289,8 +289,6 @@ namespace Velletra.Comm.LiveJournal
     {
         private readonly List<JournalEntry> undoable = new List<JournalEntry>();
         private string localConnectionId;
-
-        public IReadOnlyList<JournalEntry> UndoableOperations => undoable;
 
         public void UpdateLocalConnectionId(string connectionId) => localConnectionId = connectionId;
 

@@ -199,6 +199,7 @@ namespace Velletra.Comm.Comm.LiveApi
             Post(() => serverConnectionStatus.Value = ConnectionStatusEnum.Connected);
             writerTask = Task.Run(WriteLoopAsync);
 
+            bool closedByServer = false;
             try
             {
                 while (true)
@@ -206,6 +207,7 @@ namespace Velletra.Comm.Comm.LiveApi
                     var frame = await socket.ReceiveAsync(cancel.Token);
                     if (frame == null)
                     {
+                        closedByServer = true;
                         break;
                     }
                     var envelope = ServerEnvelope.Parser.ParseFrom(frame);
@@ -221,7 +223,8 @@ namespace Velletra.Comm.Comm.LiveApi
             {
                 Post(() =>
                 {
-                    SocketDeadEvent?.Invoke();
+                    // A close the server asked for is no dead socket.
+                    if (!closedByServer) SocketDeadEvent?.Invoke();
                     serverConnectionStatus.Value = ConnectionStatusEnum.Closed;
                 });
                 try

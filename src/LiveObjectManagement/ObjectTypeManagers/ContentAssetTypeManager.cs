@@ -129,6 +129,8 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers
 
         public override void Dispose()
         {
+            contentSpecificTypeManager?.Dispose();
+            contentSpecificTypeManager = null;
             base.Dispose();
         }
     }

@@ -122,6 +122,8 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers
 
         public override void Dispose()
         {
+            contentSpecificTypeManager?.Dispose();
+            contentSpecificTypeManager = null;
             base.Dispose();
         }
     }
