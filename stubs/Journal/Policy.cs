@@ -15,7 +15,6 @@ namespace Velletra.Comm
             this.roles = new SortedSet<string>(roles ?? Enumerable.Empty<string>());
         }
 
-        public IReadOnlyCollection<string> Roles => roles;
         public bool Contains(string role) => roles.Contains(role);
         public override bool Equals(object obj) => obj is RoleHash o && roles.SetEquals(o.roles);
         public override int GetHashCode() => string.Join(",", roles).GetHashCode();

@@ -64,6 +64,16 @@ namespace Velletra.LiveRoomSystem.Tests
         }
 
         [Fact]
+        public async Task Translation_language_follows_the_local_users_metadata()
+        {
+            using var room = new TestRoom();
+            var rs = await room.Join("ann", userMetadata: new Dictionary<string, string> { ["language-translated"] = "de" });
+            Assert.Equal("de", await room.OnScheduler(() => rs.Options.TranslationLanguage.Value));
+            room.Server.SetUserMetadata("ann", "language-translated", "fr");
+            await room.Eventually(() => rs.Options.TranslationLanguage.Value == "fr");
+        }
+
+        [Fact]
         public async Task User_properties_hold_local_and_remote_users()
         {
             using var room = new TestRoom();
