@@ -18,8 +18,6 @@ namespace Velletra.Base.Collections
         public TFirst First;
         public TSecond Second;
 
-        public Pair() { }
-
         public Pair(TFirst first, TSecond second)
         {
             First = first;

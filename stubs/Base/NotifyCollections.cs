@@ -114,7 +114,7 @@ namespace Velletra.Base.Settings
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    // Unsubscribes a set of event handlers when disposed.
+    // Calls an action once, on the first Dispose (unhooking, removing a definition).
     internal sealed class ActionHook : IHook
     {
         private Action undo;

@@ -12,14 +12,14 @@ namespace Velletra.Comm.AssetLocation
     /// <summary>Where an asset's bytes come from: in-memory bytes, or else a file path.</summary>
     public class AssetSource
     {
-        public byte[] Data { get; }
-        public string FilePath { get; }
+        private readonly byte[] data;
+        private readonly string filePath;
 
-        public AssetSource(byte[] data) { Data = data; }
-        public AssetSource(string filePath) { FilePath = filePath; }
+        public AssetSource(byte[] data) { this.data = data; }
+        public AssetSource(string filePath) { this.filePath = filePath; }
 
-        public long Length => Data != null ? Data.Length : new FileInfo(FilePath).Length;
-        public Stream Open() => Data != null ? new MemoryStream(Data, false) : File.OpenRead(FilePath);
+        public long Length => data != null ? data.Length : new FileInfo(filePath).Length;
+        public Stream Open() => data != null ? new MemoryStream(data, false) : File.OpenRead(filePath);
     }
 }
 

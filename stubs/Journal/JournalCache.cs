@@ -52,7 +52,12 @@ namespace Velletra.Comm.Content
             lock (gate)
             {
                 string infoPath = FileFor(key, "info");
-                if (!File.Exists(infoPath) || !File.Exists(FileFor(key, "entries"))) return null;
+                if (!File.Exists(infoPath) || !File.Exists(FileFor(key, "entries")))
+                {
+                    // Entries without info are from a load that never finished: dropped, not merged into the next one.
+                    File.Delete(FileFor(key, "entries"));
+                    return null;
+                }
                 var info = JournalCacheInfo.Parser.ParseFrom(File.ReadAllBytes(infoPath));
                 return Tuple.Create(info.Ident, info.Time);
             }

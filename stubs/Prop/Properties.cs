@@ -33,24 +33,6 @@ namespace Velletra.Comm.Prop
         IDisposable BindMaybe(Action<Maybe<T>> onValue);
     }
 
-    // Calls an action once, on the first Dispose.
-    internal sealed class DisposeAction : IDisposable
-    {
-        private Action action;
-
-        public DisposeAction(Action action)
-        {
-            this.action = action;
-        }
-
-        public void Dispose()
-        {
-            var a = action;
-            action = null;
-            a?.Invoke();
-        }
-    }
-
     internal abstract class PropertyBase : IProperty
     {
         protected readonly PropertySetManager Owner;
@@ -108,7 +90,7 @@ namespace Velletra.Comm.Prop
             definitions.Add(def);
             Owner.SetListed(this, true);
             Recompute();
-            return new DisposeAction(() =>
+            return new ActionHook(() =>
             {
                 def.Hook?.Dispose();
                 definitions.Remove(def);

@@ -94,7 +94,7 @@ namespace Velletra.Comm.Prop
         {
             contexts.Add(context);
             Root.ContextsChanged?.Invoke(this);
-            return new DisposeAction(() =>
+            return new ActionHook(() =>
             {
                 contexts.Remove(context);
                 Root.ContextsChanged?.Invoke(this);

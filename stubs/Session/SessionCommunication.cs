@@ -62,7 +62,7 @@ namespace Velletra.Comm.Comm.LiveApi
         private readonly Channel<byte[]> outgoing = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private ISessionWebsocketRaw socket;
-        private Task writerTask = Task.CompletedTask;
+        private volatile Task writerTask = Task.CompletedTask;
         private volatile bool shutDown;
 
         public SessionCommunication(Func<ISessionWebsocketRaw> websocketFactory, IScheduler scheduler, IRtcContext rtcContext,

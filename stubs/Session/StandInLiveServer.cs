@@ -17,8 +17,6 @@ namespace Velletra.Comm.Comm.LiveApi
 {
     public class RecordedTranslationRequest
     {
-        public string RoomId { get; init; }
-        public string ConnectionId { get; init; }
         public string UserId { get; init; }
         public RequestTranslation.Types.V1 Request { get; init; }
     }
@@ -319,8 +317,6 @@ namespace Velletra.Comm.Comm.LiveApi
                 case ClientEnvelope.KindOneofCase.RequestTranslation:
                     translationRequests.Add(new RecordedTranslationRequest
                     {
-                        RoomId = conn.Room.Id,
-                        ConnectionId = conn.Id,
                         UserId = conn.UserId,
                         Request = envelope.RequestTranslation
                     });
