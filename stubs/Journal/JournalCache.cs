@@ -33,6 +33,7 @@ namespace Velletra.Comm.Content
     {
         private readonly string folder;
         private readonly object gate = new object();
+        private readonly HashSet<string> loading = new HashSet<string>();
 
         public JournalCache(string folder)
         {
@@ -52,12 +53,9 @@ namespace Velletra.Comm.Content
             lock (gate)
             {
                 string infoPath = FileFor(key, "info");
-                if (!File.Exists(infoPath) || !File.Exists(FileFor(key, "entries")))
-                {
-                    // Entries without info are from a load that never finished: dropped, not merged into the next one.
-                    File.Delete(FileFor(key, "entries"));
-                    return null;
-                }
+                // A lookup starts a new load for the key.
+                loading.Remove(key);
+                if (!File.Exists(infoPath) || !File.Exists(FileFor(key, "entries"))) return null;
                 var info = JournalCacheInfo.Parser.ParseFrom(File.ReadAllBytes(infoPath));
                 return Tuple.Create(info.Ident, info.Time);
             }
@@ -83,6 +81,8 @@ namespace Velletra.Comm.Content
         {
             lock (gate)
             {
+                // Entries without info at a load's first append are from a load that never finished: dropped, not merged.
+                if (loading.Add(key) && !File.Exists(FileFor(key, "info"))) File.Delete(FileFor(key, "entries"));
                 File.Delete(FileFor(key, "info"));
                 var cached = ReadEntries(key) ?? new JournalSection();
                 var drop = new HashSet<string>(removals ?? new string[0]);
