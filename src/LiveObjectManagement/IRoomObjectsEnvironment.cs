@@ -28,7 +28,8 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement
     }
 
     /// <summary>
-    /// The owning code's side of RoomObjectsByType: the mutable registries.
+    /// Marks the owning code's side of RoomObjectsByType, which mutates its Set registries; nothing
+    /// is read through it.
     /// </summary>
     internal interface IRoomObjectsByTypeInternal
     {
