@@ -205,6 +205,8 @@ public class PeerPropertiesRequestConnection : IDisposable
         if (fromId != connectionId) return;
 
         var response = msg.V1.ResponseLivePropertyInfo.V1;
+        // A reply without V1 (the peer's first reply to a release) is empty: nothing to apply or complete.
+        if (response == null) return;
         // Strips the per-instance prefix to get back the subid. For example, prefix "k3Zq9" and
         // subid "main" are sent as "k3Zq9main" and read back as "main". Replies are expected to
         // echo the request id unchanged.

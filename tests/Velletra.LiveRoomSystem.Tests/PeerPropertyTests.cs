@@ -297,6 +297,10 @@ namespace Velletra.LiveRoomSystem.Tests
             var expected = new object[] { 1.5, "hi", new PropertyId("/shared/x"), true, new Float4(1, 2, 3, 4),
                 new Color4F(0.5f, 0.25f, 1, 1), new Float3(1, 2, 3), "{\"k\":1}" };
             await room.Eventually(() => SharedValues(bob).SequenceEqual(expected));
+            // The peer answers a release with an empty reply; handlers after the connection's still get it.
+            var inbox = await Inbox(room, bob);
+            await room.OnScheduler(() => conn.Release("all"));
+            await room.Eventually(() => inbox.Any(m => m.ResponseLivePropertyInfo is { V1: null }));
             await room.OnScheduler(() =>
             {
                 conn.Dispose();
