@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using TransformProp = Velletra.Comm.Prop.TransformProp;
-using OpDefinition = Velletra.Comm.Comm.LocalTypes.OpDefinition<Velletra.Comm.Prop.JournalInterop.PropertyRef, Velletra.Comm.Prop.JournalInterop.PropertyRefOrValue>;
 
 namespace Velletra.LiveRoomSystem.Systems
 {

@@ -69,8 +69,6 @@ namespace Velletra.Base.Settings
         event Action<IReadonlyNotifyList<T>, T, int> ItemAddedEvent;
         event Action<IReadonlyNotifyList<T>, T, int> ItemRemovingEvent;
         event Action<IReadonlyNotifyList<T>, T, int> ItemRemovedEvent;
-        int Count { get; }
-        T this[int index] { get; }
     }
 
     // ItemRemovingEvent fires while the item is still in the list, ItemRemovedEvent after it left.

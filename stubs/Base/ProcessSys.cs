@@ -23,14 +23,7 @@ namespace Velletra.Base.ProcessSys
 
     public class ProgressStep
     {
-        public string Name { get; }
-        public string Description { get; }
-
-        public ProgressStep(string name, string description)
-        {
-            Name = name;
-            Description = description;
-        }
+        public ProgressStep(string name, string description) { }
     }
 
     // One unit of work for a pipeline; its messages go to DebugOutput, prefixed with the task name.

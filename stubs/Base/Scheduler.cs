@@ -34,24 +34,6 @@ namespace Velletra.Base.Scheduler
             public Context(ThreadScheduler owner) { this.owner = owner; }
             public override void Post(SendOrPostCallback d, object state) => owner.InsertTaskImmediate(() => d(state));
 
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (owner.IsSchedulerThread)
-                {
-                    d(state);
-                    return;
-                }
-                using (var done = new ManualResetEventSlim())
-                {
-                    owner.InsertTaskImmediate(() =>
-                    {
-                        try { d(state); }
-                        finally { done.Set(); }
-                    });
-                    done.Wait();
-                }
-            }
-
             public override SynchronizationContext CreateCopy() => this;
         }
 

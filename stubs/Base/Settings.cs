@@ -59,10 +59,9 @@ namespace Velletra.Base.Settings
     }
 
     // Base of the derived read-only settings: holds the cached value and fires hooks when it really changes.
-    public abstract class ADerivedSetting<T> : IReadonlySetting<T>, IDisposable
+    public abstract class ADerivedSetting<T> : IReadonlySetting<T>
     {
         private readonly HookList<T> hooks = new HookList<T>();
-        private readonly List<IDisposable> sourceHooks = new List<IDisposable>();
         private T value;
 
         public T Value => value;
@@ -70,8 +69,6 @@ namespace Velletra.Base.Settings
         public IHook Hook(Action onChanged) => hooks.Add(_ => onChanged());
 
         protected abstract T Compute();
-
-        protected void Watch(IDisposable sourceHook) => sourceHooks.Add(sourceHook);
 
         protected void Recompute()
         {
@@ -83,13 +80,6 @@ namespace Velletra.Base.Settings
         }
 
         protected void InitValue() => value = Compute();
-
-        public virtual void Dispose()
-        {
-            foreach (var h in sourceHooks)
-                h.Dispose();
-            sourceHooks.Clear();
-        }
     }
 
     public class Setting<T> : ISetting<T>
@@ -126,7 +116,7 @@ namespace Velletra.Base.Settings
             this.source = source;
             this.translator = translator;
             InitValue();
-            Watch(source.Hook(_ => Recompute()));
+            source.Hook(_ => Recompute());
         }
 
         protected override TOut Compute() => translator(source.Value);
@@ -144,8 +134,8 @@ namespace Velletra.Base.Settings
             this.b = b;
             this.translator = translator;
             InitValue();
-            Watch(a.Hook(_ => Recompute()));
-            Watch(b.Hook(_ => Recompute()));
+            a.Hook(_ => Recompute());
+            b.Hook(_ => Recompute());
         }
 
         protected override TOut Compute() => translator(a.Value, b.Value);
@@ -163,11 +153,11 @@ namespace Velletra.Base.Settings
             this.selector = selector;
             Select(source.Value);
             InitValue();
-            Watch(source.Hook(v =>
+            source.Hook(v =>
             {
                 Select(v);
                 Recompute();
-            }));
+            });
         }
 
         private void Select(TIn sourceValue)
@@ -178,13 +168,6 @@ namespace Velletra.Base.Settings
         }
 
         protected override TOut Compute() => inner != null ? inner.Value : default;
-
-        public override void Dispose()
-        {
-            innerHook?.Dispose();
-            innerHook = null;
-            base.Dispose();
-        }
     }
 
     public class MultiWrappedSettingAnd : ADerivedSetting<bool>
@@ -196,7 +179,7 @@ namespace Velletra.Base.Settings
             this.sources = sources;
             InitValue();
             foreach (var s in sources)
-                Watch(s.Hook(_ => Recompute()));
+                s.Hook(_ => Recompute());
         }
 
         protected override bool Compute() => sources.All(s => s.Value);

@@ -73,12 +73,11 @@ namespace Velletra.Holo
             {
                 new JsonStringEnumConverter(),
                 new IdConverter(),
-                new FloatsConverter<Float3>(3, f => new Float3(f[0], f[1], f[2]), v => new[] { v.X, v.Y, v.Z }),
-                new FloatsConverter<Float4>(4, f => new Float4(f[0], f[1], f[2], f[3]), v => new[] { v.X, v.Y, v.Z, v.W }),
-                new FloatsConverter<Color4F>(4, f => new Color4F(f[0], f[1], f[2], f[3]), c => new[] { c.R, c.G, c.B, c.A }),
+                new FloatsConverter<Float3>(3, f => new Float3(f[0], f[1], f[2])),
+                new FloatsConverter<Float4>(4, f => new Float4(f[0], f[1], f[2], f[3])),
+                new FloatsConverter<Color4F>(4, f => new Color4F(f[0], f[1], f[2], f[3])),
                 new FloatsConverter<Matrix34>(12, f => new Matrix34(new Float3(f[0], f[1], f[2]), new Float3(f[3], f[4], f[5]),
-                    new Float3(f[6], f[7], f[8]), new Float3(f[9], f[10], f[11])),
-                    m => new[] { m.A.X, m.A.Y, m.A.Z, m.B.X, m.B.Y, m.B.Z, m.C.X, m.C.Y, m.C.Z, m.D.X, m.D.Y, m.D.Z }),
+                    new Float3(f[6], f[7], f[8]), new Float3(f[9], f[10], f[11]))),
             },
         };
 
@@ -132,20 +131,18 @@ namespace Velletra.Holo
             public override HoloComponentIdentifier Read(ref Utf8JsonReader reader, Type t, JsonSerializerOptions o) =>
                 new HoloComponentIdentifier(reader.GetString());
             public override void Write(Utf8JsonWriter writer, HoloComponentIdentifier value, JsonSerializerOptions o) =>
-                writer.WriteStringValue(value.ComponentId);
+                throw new NotSupportedException();
         }
 
         private class FloatsConverter<T> : JsonConverter<T>
         {
             private readonly int count;
             private readonly Func<float[], T> make;
-            private readonly Func<T, float[]> split;
 
-            public FloatsConverter(int count, Func<float[], T> make, Func<T, float[]> split)
+            public FloatsConverter(int count, Func<float[], T> make)
             {
                 this.count = count;
                 this.make = make;
-                this.split = split;
             }
 
             public override T Read(ref Utf8JsonReader reader, Type t, JsonSerializerOptions o)
@@ -155,8 +152,9 @@ namespace Velletra.Holo
                 return make(f);
             }
 
+            // Holo content is only read.
             public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions o) =>
-                JsonSerializer.Serialize(writer, split(value));
+                throw new NotSupportedException();
         }
     }
 

@@ -45,7 +45,7 @@ namespace Velletra.Comm.Comm.NotifyApi
         INotifyUsersSystem UsersSystem { get; }
     }
 
-    public enum AssetUsageEnum { Unspecified, Texture, Skybox, Thumbnail }
+    public enum AssetUsageEnum { Unspecified, Texture, Skybox }
 
     public interface INotifyDataObject
     {
@@ -101,6 +101,5 @@ namespace Velletra.Comm.Comm.NotifyApi
         public bool Equals(ObjectAssetIdentifier other) => other != null && other.kind == kind;
         public override bool Equals(object obj) => Equals(obj as ObjectAssetIdentifier);
         public override int GetHashCode() => kind.GetHashCode();
-        public override string ToString() => kind;
     }
 }

@@ -55,14 +55,10 @@ namespace Velletra.Comm.LiveJournal
             this.root = root;
         }
 
-        /// <summary>The latest server time noted (from a load's start, an operation or a transient).</summary>
-        private DateTime? ServerTime { get; set; }
-
         public ObjectCreationReceiver GetObjectCreationReciever() => creations;
 
         public void BeginReceivingJournalSections(DateTime? sentTime)
         {
-            if (sentTime.HasValue) ServerTime = sentTime;
             loading = true;
             seenAssignments.Clear();
             seenCreations.Clear();
@@ -97,10 +93,8 @@ namespace Velletra.Comm.LiveJournal
 
         public void RecvOperation(JournalEntry entry) => Apply(entry);
 
-        public void NoteCurrentServerTimestamp(Timestamp time)
-        {
-            if (time != null) ServerTime = time.ToDateTime();
-        }
+        // No job reads the server time, so it is not kept.
+        public void NoteCurrentServerTimestamp(Timestamp time) { }
 
         /// <summary>Applies a transient property update; it is not tracked, so loads and clears leave it alone.</summary>
         public void RecvTransient(TransientEntry entry)
@@ -284,17 +278,11 @@ namespace Velletra.Comm.LiveJournal
         public LiveOpsSystem(ISessionCommunication comm, LiveJournal journal, IOperationsPermissionSystem permissions, ILiveOpsSystemOptions options) { }
     }
 
-    /// <summary>Records the local connection's operations (the ones that can be undone); others are ignored.</summary>
+    /// <summary>Undo and redo of the local connection's operations; no job undoes, so nothing is recorded.</summary>
     public class UndoRedoStack
     {
-        private readonly List<JournalEntry> undoable = new List<JournalEntry>();
-        private string localConnectionId;
+        public void UpdateLocalConnectionId(string connectionId) { }
 
-        public void UpdateLocalConnectionId(string connectionId) => localConnectionId = connectionId;
-
-        public void RecvOperation(JournalEntry entry)
-        {
-            if (entry != null && !string.IsNullOrEmpty(localConnectionId) && entry.ConnId == localConnectionId) undoable.Add(entry);
-        }
+        public void RecvOperation(JournalEntry entry) { }
     }
 }

@@ -98,7 +98,4 @@ namespace Velletra.Comm.Comm.LocalTypes
             AssignId = assignId ?? ""
         };
     }
-
-    /// <summary>Operation template over property references; only named by a type alias in the room system.</summary>
-    public class OpDefinition<TRef, TRefOrValue> { }
 }

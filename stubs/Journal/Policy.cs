@@ -5,7 +5,7 @@ using Velletra.Base.Settings;
 
 namespace Velletra.Comm
 {
-    /// <summary>An immutable set of role names; equal sets are equal hashes.</summary>
+    /// <summary>An immutable set of role names.</summary>
     public class RoleHash
     {
         private readonly SortedSet<string> roles;
@@ -16,9 +16,6 @@ namespace Velletra.Comm
         }
 
         public bool Contains(string role) => roles.Contains(role);
-        public override bool Equals(object obj) => obj is RoleHash o && roles.SetEquals(o.roles);
-        public override int GetHashCode() => string.Join(",", roles).GetHashCode();
-        public override string ToString() => "[" + string.Join(",", roles) + "]";
     }
 
     /// <summary>The roles a policy is evaluated against: the organisation role and the room role.</summary>
@@ -47,28 +44,21 @@ namespace Velletra.Comm
 
     /// <summary>
     /// Grants a policy when the org or room role of the context holds one of the roles listed for it.
-    /// Results are live over the context and over later SetPolicyRoles calls.
+    /// Results are live over the context.
     /// </summary>
     public class RoleListPolicyEvaluator : IPolicyEvaluator
     {
         private readonly Dictionary<string, string[]> rolesByPolicy;
-        private readonly Setting<int> version = new Setting<int>(0);
 
         public RoleListPolicyEvaluator(Dictionary<string, string[]> rolesByPolicy)
         {
             this.rolesByPolicy = new Dictionary<string, string[]>(rolesByPolicy ?? new Dictionary<string, string[]>());
         }
 
-        public void SetPolicyRoles(string policyName, params string[] roles)
-        {
-            rolesByPolicy[policyName] = roles;
-            version.Value++;
-        }
-
         public PolicyEvaluation EvaluatePolicy(string policyName, IReadonlySetting<PolicyContext> context)
         {
-            return new PolicyEvaluation(new MultiTranslatingSetting<PolicyContext, int, bool>(context, version,
-                (ctx, _) => ctx != null && rolesByPolicy.TryGetValue(policyName, out var roles) && roles != null &&
+            return new PolicyEvaluation(context.Translating(
+                ctx => ctx != null && rolesByPolicy.TryGetValue(policyName, out var roles) && roles != null &&
                             roles.Any(r => (ctx.OrgRole?.Contains(r) ?? false) || (ctx.RoomRole?.Contains(r) ?? false))));
         }
     }

@@ -23,12 +23,7 @@ namespace Velletra.Comm.Prop.ContainerContext
 
     public class RootObjectPropertyContainerContext : IPropertyContainerContext
     {
-        public RootObjectPropertyContainerContext(PropertyId rootObjectId)
-        {
-            RootObjectId = rootObjectId;
-        }
-
-        public PropertyId RootObjectId { get; }
+        public RootObjectPropertyContainerContext(PropertyId rootObjectId) { }
     }
 
     public class RoomPropertyContainerContext : IPropertyContainerContext
@@ -37,25 +32,15 @@ namespace Velletra.Comm.Prop.ContainerContext
 
     public class HoloPartPropertyContainerContext : IPropertyContainerContext
     {
-        public HoloPartPropertyContainerContext(PropertyId partId, string partType)
-        {
-            PartId = partId;
-            PartType = partType;
-        }
-
-        public PropertyId PartId { get; }
-        public string PartType { get; }
+        public HoloPartPropertyContainerContext(PropertyId partId, string partType) { }
     }
 
-    // Live map (absolute id -> container) of the containers under root that carry a TContext.
+    // Live map (absolute id -> container) of the containers in root's tree that carry a TContext.
     // It stays alive through its handler on the tree's root.
     public class PropertyContextsLookup<TContext> where TContext : IPropertyContainerContext
     {
-        private readonly PropertySetManager root;
-
         public PropertyContextsLookup(PropertySetManager root)
         {
-            this.root = root;
             root.Root.ContextsChanged += Update;
             Scan(root);
         }
@@ -71,12 +56,6 @@ namespace Velletra.Comm.Prop.ContainerContext
 
         private void Update(PropertySetManager node)
         {
-            var under = node;
-            while (under != null && under != root)
-                under = under.Parent;
-            if (under == null)
-                return;
-
             var key = node.AbsoluteId.ToString();
             var has = false;
             foreach (var c in node.Contexts)
@@ -94,11 +73,6 @@ namespace Velletra.Comm.Prop.JournalInterop
 {
     // A reference to a property in a journal operation.
     public class PropertyRef
-    {
-    }
-
-    // A property reference or a literal value in a journal operation.
-    public class PropertyRefOrValue
     {
     }
 }

@@ -27,20 +27,17 @@ namespace Velletra.Comm.Prop
         private readonly NotifyDictionary<string, PropertySetManager> children = new NotifyDictionary<string, PropertySetManager>();
         private readonly List<IPropertyContainerContext> contexts = new List<IPropertyContainerContext>();
 
-        private PropertySetManager(PropertySetManager parent, string id, GeneratorFactorySet factories)
+        private PropertySetManager(PropertySetManager parent, string id)
         {
             this.parent = parent;
             Root = parent?.Root ?? this;
-            GeneratorFactories = factories;
             AbsoluteId = parent == null ? new PropertyId("/") : parent.AbsoluteId.Push(id);
         }
 
         public static PropertySetManager CreateRoot(GeneratorFactorySet generatorFactories) =>
-            new PropertySetManager(null, "", generatorFactories);
+            new PropertySetManager(null, "");
 
         internal PropertySetManager Root { get; }
-        internal PropertySetManager Parent => parent;
-        internal GeneratorFactorySet GeneratorFactories { get; }
         internal IReadOnlyList<IPropertyContainerContext> Contexts => contexts;
 
         // Raised on the root when any container's contexts change.
@@ -62,7 +59,7 @@ namespace Velletra.Comm.Prop
                 return SearchForContainer(new PropertyId(childId));
             if (!children.TryGetValue(childId, out var child))
             {
-                child = new PropertySetManager(this, childId, GeneratorFactories);
+                child = new PropertySetManager(this, childId);
                 children.Add(childId, child);
             }
             return child;

@@ -32,7 +32,6 @@ namespace Velletra.Comm.Prop.SystemProperties
 
         public void Setup(PropertySetManager userGroup, ISessionCommunicationUser user, ISessionCommunication comm)
         {
-            Shutdown();
             definitions.Add(userGroup.DefineStringProperty("userId", user.Id, UserIdMeta));
             if (!copresenceToProperties)
                 return;

@@ -49,8 +49,6 @@ namespace Velletra.Comm.Comm.LiveApi
     {
         private readonly Func<ISessionWebsocketRaw> websocketFactory;
         private readonly IScheduler scheduler;
-        private readonly IRtcContext rtcContext;
-        private readonly UserAudioLevelAssignmentMemory audioLevelsMemory;
 
         private readonly Setting<ISessionCommunicationLocalUser> localCommUser = new Setting<ISessionCommunicationLocalUser>(null);
         private readonly Setting<ConnectionStatusEnum> serverConnectionStatus = new Setting<ConnectionStatusEnum>(ConnectionStatusEnum.Closed);
@@ -70,8 +68,6 @@ namespace Velletra.Comm.Comm.LiveApi
         {
             this.websocketFactory = websocketFactory;
             this.scheduler = scheduler;
-            this.rtcContext = rtcContext;
-            this.audioLevelsMemory = audioLevelsMemory;
         }
 
         public event Action<string> ErrorEvent;
@@ -104,7 +100,6 @@ namespace Velletra.Comm.Comm.LiveApi
                 UserId = endpoint.UserId,
                 JournalRequest = journalRequest ?? new JournalRequestInfo()
             };
-            hello.Metadata.Add(endpoint.UserMetadata);
             // The hello is queued first, so it is the first frame the writer sends.
             outgoing.Writer.TryWrite(new ClientEnvelope { Hello = hello }.ToByteArray());
 

@@ -1,5 +1,4 @@
 // Stand-in for the product's session client library (Velletra.Comm.Comm.LiveApi / .RestApi): users, status, endpoint and small session types.
-using System;
 using System.Collections.Generic;
 using Velletra.Base.Settings;
 using Velletra.Comm.LiveJournal;
@@ -11,16 +10,14 @@ namespace Velletra.Comm.Comm.RestApi
     // http(s) prefix; the session socket uses the matching ws(s) address.
     public class RestApiEndpoint
     {
-        public RestApiEndpoint(string serverUrl, string userId, IDictionary<string, string> userMetadata = null)
+        public RestApiEndpoint(string serverUrl, string userId)
         {
             ServerUrl = serverUrl;
             UserId = userId;
-            UserMetadata = new Dictionary<string, string>(userMetadata ?? new Dictionary<string, string>());
         }
 
         public string ServerUrl { get; }
         public string UserId { get; }
-        public IDictionary<string, string> UserMetadata { get; }
     }
 }
 
@@ -53,7 +50,7 @@ namespace Velletra.Comm.Comm.LiveApi
         public bool isComplete;
     }
 
-    // Kept by the caller across room systems; the session client only holds on to it.
+    // Kept by the caller across room systems; the session client does not use it.
     public class UserAudioLevelAssignmentMemory
     {
     }

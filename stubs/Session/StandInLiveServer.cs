@@ -111,17 +111,13 @@ namespace Velletra.Comm.Comm.LiveApi
 
         // Takes an entry out of the journal (not sent live). A client that comes back with the
         // room's cache ident is told of the removal.
-        public bool RemoveJournalEntry(string roomId, string entryId)
+        public void RemoveJournalEntry(string roomId, string entryId)
         {
             lock (gate)
             {
                 var room = rooms[roomId];
-                if (room.Entries.RemoveAll(e => e.Id == entryId) == 0)
-                {
-                    return false;
-                }
+                room.Entries.RemoveAll(e => e.Id == entryId);
                 room.Removals.Add((entryId, NextTime()));
-                return true;
             }
         }
 
@@ -134,7 +130,7 @@ namespace Velletra.Comm.Comm.LiveApi
                 room.Entries.Clear();
                 room.Removals.Clear();
                 room.CacheId = Guid.NewGuid().ToString("N");
-                Broadcast(room, new ServerEnvelope { JournalClear = new WireJournalClear { Time = NextTime() } });
+                Broadcast(room, new ServerEnvelope { JournalClear = new WireJournalClear() });
             }
         }
 
@@ -156,20 +152,12 @@ namespace Velletra.Comm.Comm.LiveApi
             }
         }
 
-        // Sets (or with null removes) one metadata entry of a user; the user's rooms are told.
+        // Sets one metadata entry of a user; the user's rooms are told.
         public void SetUserMetadata(string userId, string key, string value)
         {
             lock (gate)
             {
-                var md = MetadataOf(userId);
-                if (value == null)
-                {
-                    md.Remove(key);
-                }
-                else
-                {
-                    md[key] = value;
-                }
+                MetadataOf(userId)[key] = value;
                 foreach (var c in connections.Values.Where(c => c.UserId == userId && c.Joined))
                 {
                     Broadcast(c.Room, Presence(c, true));
@@ -338,11 +326,6 @@ namespace Velletra.Comm.Comm.LiveApi
             conn.Id = "conn-" + (++connectionCounter);
             conn.UserId = hello.UserId;
             conn.Room = room;
-            var md = MetadataOf(hello.UserId);
-            foreach (var kv in hello.Metadata)
-            {
-                md[kv.Key] = kv.Value;
-            }
             connections[conn.Id] = conn;
 
             Send(conn, new ServerEnvelope { Welcome = new WireWelcome { LocalUser = WireUserOf(conn) } });

@@ -123,7 +123,7 @@ namespace Velletra.LiveRoomSystem.Tests
             });
 
             room.Create("/objects/c2", Chat(1, "bob", "typing done", t0.AddSeconds(1)));
-            await room.Eventually(() => stream.Messages.Count == 3);
+            await room.Eventually(() => stream.Messages.Count() == 3);
             await room.OnScheduler(() => Assert.Equal(new[] { "first", "typing done", "hello" }, stream.Messages.Select(m => m.TextSource.Value)));
         }
     }

@@ -67,11 +67,10 @@ namespace Velletra.LiveRoomSystem.Tests
 
         /// <summary>Builds a room system, connects it as userId and waits for the journal.</summary>
         public async Task<RoomSystem> Join(string userId, RoomSystemOptions options = null, IGameEngineConnector engine = null,
-            ServerContentCacheManager cache = null, IPolicyEvaluator policy = null, LiveContextualRolesMaintainer roles = null,
-            IDictionary<string, string> userMetadata = null)
+            ServerContentCacheManager cache = null, IPolicyEvaluator policy = null, LiveContextualRolesMaintainer roles = null)
         {
             var rs = Build(options, engine, cache, policy, roles);
-            await OnScheduler(() => rs.InitializeConnection(new RestApiEndpoint(Prefix, userId, userMetadata), RoomId));
+            await OnScheduler(() => rs.InitializeConnection(new RestApiEndpoint(Prefix, userId), RoomId));
             await rs.AwaitJournalProcessed().WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(RoomSystemStatusEnum.Live, rs.SystemStatus.Value.Status);
             await rs.AwaitLocalUser();

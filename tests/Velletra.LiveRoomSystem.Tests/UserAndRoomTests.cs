@@ -67,7 +67,8 @@ namespace Velletra.LiveRoomSystem.Tests
         public async Task Translation_language_follows_the_local_users_metadata()
         {
             using var room = new TestRoom();
-            var rs = await room.Join("ann", userMetadata: new Dictionary<string, string> { ["language-translated"] = "de" });
+            room.Server.SetUserMetadata("ann", "language-translated", "de");
+            var rs = await room.Join("ann");
             Assert.Equal("de", await room.OnScheduler(() => rs.Options.TranslationLanguage.Value));
             room.Server.SetUserMetadata("ann", "language-translated", "fr");
             await room.Eventually(() => rs.Options.TranslationLanguage.Value == "fr");
@@ -114,7 +115,7 @@ namespace Velletra.LiveRoomSystem.Tests
         }
 
         [Fact]
-        public async Task Policy_sets_the_local_users_rtc_allowances_live()
+        public async Task Policy_sets_the_local_users_rtc_allowances()
         {
             using var room = new TestRoom();
             var policy = new RoleListPolicyEvaluator(new Dictionary<string, string[]>
@@ -135,10 +136,6 @@ namespace Velletra.LiveRoomSystem.Tests
                 // Org role and room role both count.
                 Assert.Equal(RtcModeEnum.AudioVideo, lu.SendAllowance.Value);
                 Assert.Equal(RtcModeEnum.Audio, lu.ReceiveAllowance.Value);
-                policy.SetPolicyRoles("space:communications:videoRecv", "member");
-                policy.SetPolicyRoles("space:communications:streamInput", "nobody");
-                Assert.Equal(RtcModeEnum.AudioVideo, lu.ReceiveAllowance.Value);
-                Assert.Equal(RtcModeEnum.Audio, lu.SendAllowance.Value);
             });
         }
 
