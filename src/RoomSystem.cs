@@ -63,7 +63,7 @@ namespace Velletra.LiveRoomSystem
         public IReadonlySetting<RoomSystemStatus> SystemStatus => systemStatus;
         public IRtcContext RtcContext { get; private set; }
 
-        public IScheduler Scheduler => Environment.Scheduler;
+        public IScheduler Scheduler => Environment?.Scheduler;
 
         public INetworkRequestImplementation NetworkImpl => Environment.NetworkRequestImpl;
 
@@ -163,9 +163,9 @@ namespace Velletra.LiveRoomSystem
             
             ScriptSys = new ScriptingSystem(Comm, Comm, Scheduler, LiveJournal, PropertiesRoot, LiveOpsSys, AuthoritySys, Environment,GeneratorFactories);
 
-            if ((options?.TranslationLanguage) != null)
+            if (Options.TranslationLanguage != null)
             {
-                TranslationSystem = new TranslationRequestPipeline(Comm, options.TranslationLanguage);
+                TranslationSystem = new TranslationRequestPipeline(Comm, Options.TranslationLanguage);
             }
 
             PeerPropertiesSystem = new PeerPropertyCommunicationsSystem(this);
@@ -417,12 +417,13 @@ namespace Velletra.LiveRoomSystem
 
                    lifecycleHooks.ForEach(h=>h.OnJournalReceived());
                    
-                   // Buffered entries go to the undo stack and then the journal, the same order as
-                   // the live path below. They are replayed only after the status is Live and the
-                   // hooks have run.
+                   // Buffered entries go to the undo stack, note their server time and then go to
+                   // the journal, the same order as the live path below. They are replayed only
+                   // after the status is Live and the hooks have run.
                    foreach (var je in buffered)
                    {
                        UndoRedoStack.RecvOperation(je);
+                       LiveJournal.NoteCurrentServerTimestamp(je.Time);
                        LiveJournal.RecvOperation(je);
                    }
                    buffered.Clear();

@@ -208,8 +208,9 @@ public class PeerPropertiesRequestConnection : IDisposable
         // A reply without V1 (the peer's first reply to a release) is empty: nothing to apply or complete.
         if (response == null) return;
         // Strips the per-instance prefix to get back the subid. For example, prefix "k3Zq9" and
-        // subid "main" are sent as "k3Zq9main" and read back as "main". Replies are expected to
-        // echo the request id unchanged.
+        // subid "main" are sent as "k3Zq9main" and read back as "main". A reply whose id lacks this
+        // instance's prefix answers another instance and is ignored.
+        if (!response.RequestId.StartsWith(requestIdPrefix, StringComparison.Ordinal)) return;
         var requestId = response.RequestId.Substring(requestIdPrefix.Length);
 
         try

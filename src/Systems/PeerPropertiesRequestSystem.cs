@@ -48,24 +48,27 @@ namespace Velletra.LiveRoomSystem.Systems
 
         public List<UserCapPair> allUserInfo = new List<UserCapPair>();
 
+        private IHook usersHook;
+
         public PeerPropertiesRequestSystem(ISessionCommunication comm, PropertySetManager propertiesRoot, PeerPropertiesOptions options)
         {
             this.comm = comm;
             this.propertiesRoot = propertiesRoot;
             this.options = options;
-            comm.ConnectedUsers.BindAll(UserPresent, UserLeft);
+            usersHook = comm.ConnectedUsers.BindAll(UserPresent, UserLeft);
             comm.PeerRequestEvent += CommOnPeerRequestEvent;
             // Replies that arrive in the first three seconds are only collected; the best peer is
             // picked once after the delay, so an early Passive-only reply cannot win before a
-            // better one arrives.
-            _ = Task.Run(async () =>
+            // better one arrives. The check resumes on the constructing (scheduler) thread, the one
+            // that the replies and departures change allUserInfo on.
+            _ = new Func<Task>(async () =>
             {
                 await Task.Delay(3000);
                 DoCheckUsersList();
                 // Cleared only after the first check, so replies arriving during the delay do not
                 // each start their own connection attempt.
                 stillInitializing = false;
-            });
+            })();
         }
 
         private bool stillInitializing = true;
@@ -218,6 +221,11 @@ namespace Velletra.LiveRoomSystem.Systems
 
         public void Dispose()
         {
+            // Detached and emptied, so no later reply, departure or the delayed first check
+            // connects again.
+            usersHook.Dispose();
+            comm.PeerRequestEvent -= CommOnPeerRequestEvent;
+            allUserInfo.Clear();
             liveConnection.Value?.Dispose();
             liveConnection.Value = null;
         }

@@ -113,8 +113,11 @@ namespace Velletra.LiveRoomSystem.Systems
 					// BindAll presumably also reports properties added later. Each one is filtered
 					// at run time against the current include settings.
 					watcherDisposal.Also(psm.AllProperties.BindAll((id, property) => {
+						// A callback still queued when a newer request replaced the watchers does nothing.
+						var owner = watcherDisposal;
 						scheduler.InsertTask(0.2, () =>
 						{
+							if (owner != watcherDisposal) return;
 							try
 							{
 								if (liveIncludeAllProperties || liveIncludeProperties.Any(includesthis => id.Contains(includesthis)))
@@ -122,9 +125,9 @@ namespace Velletra.LiveRoomSystem.Systems
 									DoUpdateProperty(FindOrBuildYieldPropertyNode(psm.AbsoluteId), property);
 								}
 							}
-							catch (Exception)
+							catch (Exception e)
 							{
-
+								DebugOutput.Warning($"Failure while updating a watched property for a peer reply: {e}");
 							}
 						}, "DoUpdateNode");
 					}, (_, __) => { }));
@@ -146,8 +149,10 @@ namespace Velletra.LiveRoomSystem.Systems
 				if (liveMode)
 				{
 					watcherDisposal.Also(psm.AllChildren.BindAll((id, node) => {
+						var owner = watcherDisposal;
 						scheduler.InsertTask(0.2, () =>
 						{
+							if (owner != watcherDisposal) return;
 							try
 							{
 								var childabsid = node.AbsoluteId.ToString();
@@ -167,9 +172,9 @@ namespace Velletra.LiveRoomSystem.Systems
 								var child = FindOrBuildYieldPropertyNode(node.AbsoluteId);
 								DoUpdateNode(child, node, recurse);
 							}
-							catch (Exception)
+							catch (Exception e)
 							{
-								//ignore need more time
+								DebugOutput.Warning($"Failure while updating a watched node for a peer reply: {e}");
 							}
 						}, "DoUpdateNode");
 					}, (_, __) => { }));

@@ -109,6 +109,8 @@ namespace Velletra.LiveRoomSystem.Systems
             newTask.Setup((async (pf) =>
             {
                 LiveRoomObject objMgmt;
+                // After Dispose no object is updated again.
+                if (disposed) return true;
                 // If no object is registered under this path yet, the change is applied as a fresh
                 // creation.
                 if (liveObjectsInRoom.TryGetValue(createCommand.Op.ObjectContextPath, out objMgmt))
@@ -146,25 +148,35 @@ namespace Velletra.LiveRoomSystem.Systems
         }
 
         /// <summary>
-        /// The object is registered only after its first UpdateCreation finishes. The indexer
-        /// replaces any entry already held for the same path.
+        /// The object is registered only after its first UpdateCreation finishes, and only while its
+        /// creation op is still the journal's current one for the path. A build that ends after its
+        /// op was removed or replaced (the later op's own task builds or removes), or after Dispose,
+        /// is disposed instead.
         /// </summary>
         private async Task BuildNewObject(OpInfo<Comm.Comm.LocalTypes.OpCreateObjectLive> createCommand, IProcessFeedback pf = null)
         {
             LiveRoomObject newObMgr = new LiveRoomObject(roomSystem, createCommand.Op.ObjectContextPath);
             await newObMgr.UpdateCreation(createCommand);
 
+            if (disposed || !dictMaintainer.LiveObjectsInRoom.TryGetValue(createCommand.Op.ObjectContextPath, out var current) || current != createCommand)
+            {
+                newObMgr.Dispose();
+                return;
+            }
             liveObjectsInRoom[createCommand.Op.ObjectContextPath] = newObMgr;
         }
 
         public event Action Disposed;
+        private bool disposed;
         /// <summary>
         /// Disposed is raised first. The handlers are then detached so no new tasks are queued, and
-        /// every built object is disposed before the watcher.
+        /// every built object is disposed before the watcher. Tasks still queued or running build
+        /// and update nothing that stays.
         /// </summary>
         public void Dispose()
         {
             Disposed?.Invoke();
+            disposed = true;
 
             dictMaintainer.LiveObjectsInRoom.ItemAddedEvent -= LiveObjectsInRoomOnItemAddedEvent;
             dictMaintainer.LiveObjectsInRoom.ItemChangedEvent -= LiveObjectsInRoomOnItemChangedEvent;

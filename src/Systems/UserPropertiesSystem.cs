@@ -18,6 +18,8 @@ namespace Velletra.LiveRoomSystem.Systems
 
         private IDisposable localUserIdDefHook;
         private IDisposable homeDefHook;
+        private IDisposable localUserBinding;
+        private IDisposable remoteUsersBinding;
 
         Dictionary<string, ConnectedUserProperties> remoteUserProps = new Dictionary<string, ConnectedUserProperties>();
 
@@ -35,8 +37,8 @@ namespace Velletra.LiveRoomSystem.Systems
             this.root = root;
             this.copresenceToProps = copresenceToProps;
             
-            comm.LocalCommUser.Bind(OnLocalUserChange);
-            comm.ConnectedUsers.BindAll(OnRemoteUserAdded, OnRemoteUserRemoved);
+            localUserBinding = comm.LocalCommUser.Bind(OnLocalUserChange);
+            remoteUsersBinding = comm.ConnectedUsers.BindAll(OnRemoteUserAdded, OnRemoteUserRemoved);
 
             homeDefHook = root.SearchForContainer(PropertyDefs.UsersGlobals)
                                        .DefineTransformProperty("home", null, UserPropertyDefs.User_Home_Meta);
@@ -48,6 +50,10 @@ namespace Velletra.LiveRoomSystem.Systems
         /// </summary>
         public void Shutdown()
         {
+            localUserBinding?.Dispose();
+            localUserBinding = null;
+            remoteUsersBinding?.Dispose();
+            remoteUsersBinding = null;
             localUserProps?.Shutdown();
             localUserProps = null;
             localUserIdDefHook?.Dispose();

@@ -12,6 +12,7 @@ namespace Velletra.Base.Settings
         // Arguments: key, new value, old value.
         event Action<TKey, TValue, TValue> ItemChangedEvent;
         event Action<TKey, TValue> ItemRemovedEvent;
+        bool TryGetValue(TKey key, out TValue value);
     }
 
     // Events are raised synchronously, after the change is made. Enumeration walks a snapshot.

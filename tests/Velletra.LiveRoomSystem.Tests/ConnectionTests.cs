@@ -17,6 +17,8 @@ namespace Velletra.LiveRoomSystem.Tests
             using var room = new TestRoom();
             var rs = await room.Join("ann");
             Assert.Equal("ann", rs.Comm.LocalCommUser.Value.Id);
+            // Without an environment a default one is filled in.
+            Assert.NotNull((await room.OnScheduler(() => new RoomSystem(null, null, null, null, journalRequestInfo: null))).NetworkImpl);
         }
 
         [Fact]

@@ -230,6 +230,11 @@ namespace Velletra.LiveRoomSystem.Tests
                 Assert.Null(sys.LiveConnection.Value);
                 Assert.Equal(0, X(bob).Current.Value.Value);
             });
+            // A capability reply after Dispose connects nothing.
+            var inbox = await Inbox(room, bob);
+            AskCapabilities(bob, ann);
+            await room.Eventually(() => inbox.Any(m => m.ResponseLivePropertyCapabilities != null));
+            Assert.Null(await room.OnScheduler(() => sys.LiveConnection.Value));
         }
 
         [Fact]
@@ -319,6 +324,12 @@ namespace Velletra.LiveRoomSystem.Tests
             var conn = await room.OnScheduler(() => new PeerPropertiesRequestConnection(bob.Comm, bob.PropertiesRoot, Conn(ann),
                 new PeerPropertiesOptions { assignId = "peer" }));
             var pending = await room.OnScheduler(() => conn.RequestAll("all"));
+            // Replies for another instance's "all" or with a short id are not this request's.
+            foreach (var id in new[] { "otherall", "al" })
+                ann.Comm.SendPeerMessage(new UserToUserMessage { V1 = new UserToUserMessage.Types.V1
+                {
+                    ResponseLivePropertyInfo = new ResponseLivePropertyInfo { V1 = new ResponseLivePropertyInfo.Types.V1 { RequestId = id } }
+                } }, Conn(bob));
             await Task.Delay(300);
             Assert.False(pending.IsCompleted);
             await room.OnScheduler(() => conn.Dispose());

@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using Google.Protobuf.WellKnownTypes;
 using Velletra.Base.Settings;
 using Velletra.Comm.Comm.LiveTypes;
+using Velletra.Comm.Comm.NotifyApi;
+using Velletra.Comm.Comm.RestApi;
 using Velletra.Comm.LiveJournal;
 using Velletra.Comm.Prop;
 using Velletra.Comm.Prop.Gen;
@@ -59,13 +61,67 @@ namespace Velletra.LiveRoomSystem.Tests
 
             room.Server.AddJournalEntry(TestRoom.RoomId, new JournalEntry { RemoveObject = new RemoveObjectOp { Path = "/objects/wb" } });
             room.Server.AddJournalEntry(TestRoom.RoomId, new JournalEntry { RemoveObject = new RemoveObjectOp { Path = "/objects/script" } });
-            await room.Eventually(() => rs.ObjectManager.LiveObjectsInRoom.Count() == 5);
+            room.Server.AddJournalEntry(TestRoom.RoomId, new JournalEntry { RemoveObject = new RemoveObjectOp { Path = "/objects/tex" } });
+            await room.Eventually(() => rs.ObjectManager.LiveObjectsInRoom.Count() == 4);
             await room.OnScheduler(() =>
             {
                 Assert.False(Has(objs.Whiteboards, "/objects/wb"));
                 Assert.False(Has(objs.ScriptContents, "/objects/script"));
+                Assert.False(Has(objs.TextureAssets, "/objects/tex"));
             });
             Assert.Contains("Dispose /objects/wb", engine.Calls);
+        }
+
+        /// <summary>Notify data whose object lookups wait for the gate, so builds can be held in flight.</summary>
+        private class GatedNotify : INotifyCommunicationData, INotifySubsystem<INotifyDataObject>
+        {
+            private readonly InMemoryNotifyData inner;
+            public TaskCompletionSource Gate = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            public GatedNotify(InMemoryNotifyData inner) { this.inner = inner; }
+            public INotifySubsystem<INotifyDataObject> ObjectsSystem => this;
+            public INotifySubsystem<INotifyDataRoom> RoomsSystem => inner.RoomsSystem;
+            public INotifyUsersSystem UsersSystem => inner.UsersSystem;
+
+            public async Task<INotifyDataObject> StartListeningSpecificAsync(string id)
+            {
+                await Gate.Task;
+                return await inner.ObjectsSystem.StartListeningSpecificAsync(id);
+            }
+        }
+
+        [Fact]
+        public async Task Builds_still_running_at_a_removal_a_newer_op_or_dispose_leave_no_stale_object()
+        {
+            using var room = new TestRoom();
+            var notify = new GatedNotify(room.Notify);
+            var engine = new RecordingEngine();
+            var rs = room.Build(engine: engine, notify: notify);
+            await room.OnScheduler(() => rs.InitializeConnection(new RestApiEndpoint(room.Prefix, "ann"), TestRoom.RoomId));
+            await rs.AwaitJournalProcessed().WaitAsync(TimeSpan.FromSeconds(10));
+            int Calls(string call) => engine.Calls.Count(c => c == call);
+
+            room.Create("/objects/a", op => op.ContentId = Id("a"));
+            room.Create("/objects/b", op => op.ContentId = Id("b"));
+            await room.Eventually(() => Calls("Transform /objects/b") == 1);
+            room.Server.AddJournalEntry(TestRoom.RoomId, new JournalEntry { RemoveObject = new RemoveObjectOp { Path = "/objects/a" } });
+            room.Create("/objects/b", op => op.ContentId = Id("b2"));
+            await room.Eventually(() => Calls("Transform /objects/b") == 2);
+            notify.Gate.SetResult();
+            await room.Eventually(() => Calls("Dispose /objects/a") == 1 && Calls("Dispose /objects/b") == 1);
+            await rs.ObjectManager.AwaitRoomObjectsLoaded();
+            await room.OnScheduler(() =>
+            {
+                Assert.Equal(new[] { "/objects/b" }, rs.ObjectManager.LiveObjectsInRoom.Select(kv => kv.Key.ToString()));
+                Assert.Equal("b2", rs.PropertiesRoot.SearchForStringProperty(new PropertyId("/objects/b/contentId")).Current.Value.Value);
+            });
+
+            notify.Gate = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            room.Create("/objects/c", op => op.ContentId = Id("c"));
+            await room.Eventually(() => Calls("Transform /objects/c") == 1);
+            await room.OnScheduler(() => rs.ObjectManager.Dispose());
+            notify.Gate.SetResult();
+            await room.Eventually(() => Calls("Dispose /objects/c") == 1);
+            await room.OnScheduler(() => Assert.DoesNotContain(rs.ObjectManager.LiveObjectsInRoom, kv => kv.Key.ToString() == "/objects/c"));
         }
 
         [Fact]

@@ -53,11 +53,12 @@ namespace Velletra.LiveRoomSystem.Tests
         }
 
         public RoomSystem Build(RoomSystemOptions options = null, IGameEngineConnector engine = null,
-            ServerContentCacheManager cache = null, IPolicyEvaluator policy = null, LiveContextualRolesMaintainer roles = null)
+            ServerContentCacheManager cache = null, IPolicyEvaluator policy = null, LiveContextualRolesMaintainer roles = null,
+            INotifyCommunicationData notify = null)
         {
             var env = new RoomSystemEnvironment
             {
-                Scheduler = Scheduler, NotifySystem = Notify, EngineConnector = engine ?? new RecordingEngine(),
+                Scheduler = Scheduler, NotifySystem = notify ?? Notify, EngineConnector = engine ?? new RecordingEngine(),
                 ServerContentManager = cache, PolicyEvaluator = policy, RolesMaintainer = roles
             };
             var rs = OnScheduler(() => new RoomSystem(null, env, options, null, journalRequestInfo: null)).Result;

@@ -8,6 +8,7 @@ using Velletra.Comm;
 using Velletra.Comm.Prop;
 using Velletra.Comm.Prop.StringProp;
 using Velletra.Comm.Prop.TransformProp;
+using Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers;
 using Velletra.RtcCommon;
 using Xunit;
 
@@ -70,6 +71,7 @@ namespace Velletra.LiveRoomSystem.Tests
             room.Server.SetUserMetadata("ann", "language-translated", "de");
             var rs = await room.Join("ann");
             Assert.Equal("de", await room.OnScheduler(() => rs.Options.TranslationLanguage.Value));
+            Assert.NotNull(rs.TranslationSystem);
             room.Server.SetUserMetadata("ann", "language-translated", "fr");
             await room.Eventually(() => rs.Options.TranslationLanguage.Value == "fr");
         }
@@ -172,7 +174,10 @@ namespace Velletra.LiveRoomSystem.Tests
                 Assert.Equal("Meta Name", Str(ann, "/room/name"));
                 Assert.False(Listed(ann, "/room/fog"));
                 Assert.False(Listed(bob, "/room/name"));
+                // A failing notify lookup (here: no notify system) falls back to the metadata name.
+                new RoomMetadataProperties(bob.PropertiesRoot, bob.ConnectedRoom.Value.V1, null);
             });
+            await room.Eventually(() => Listed(bob, "/room/name") && Str(bob, "/room/name") == "Meta Name");
         }
     }
 }

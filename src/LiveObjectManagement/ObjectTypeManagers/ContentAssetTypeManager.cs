@@ -25,6 +25,7 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers
 
         public IContentAssetTypeManager contentSpecificTypeManager;
         private TaskSequence seq;
+        private IHook categoryHook;
 
         public ContentAssetTypeManager(PropertySetManager objectProps, RoomSystem rs) : base(objectProps, rs)
         {
@@ -92,8 +93,9 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers
                     contentProps.SetNotifyDataObject(ndo);
                     await UpdateContentTypeManager(pf);
                     // Hooked after the first handler is built so category changes replace it
-                    // later.
-                    this.DisposeAlso(ndo.Category.Hook(DoHandleCategoryChanged));
+                    // later; a later creation op replaces the earlier hook instead of adding one.
+                    categoryHook?.Dispose();
+                    this.DisposeAlso(categoryHook = ndo.Category.Hook(DoHandleCategoryChanged));
                 }
             }
         }

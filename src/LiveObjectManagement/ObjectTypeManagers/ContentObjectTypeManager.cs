@@ -25,6 +25,7 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers
 
         public IContentObjectTypeManager contentSpecificTypeManager;
         private TaskSequence seq;
+        private IHook categoryHook;
 
         public ContentObjectTypeManager(PropertySetManager objectProps, RoomSystem rs) : base(objectProps, rs)
         {
@@ -87,8 +88,10 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers
                 {
                     contentProps.SetNotifyDataObject(ndo);
                     await UpdateContentTypeManager(pf);
-                    // Hook after the first build so later category changes swap the handler.
-                    this.DisposeAlso(ndo.Category.Hook(DoHandleCategoryChanged));
+                    // Hook after the first build so later category changes swap the handler; a
+                    // later creation op replaces the earlier hook instead of adding one.
+                    categoryHook?.Dispose();
+                    this.DisposeAlso(categoryHook = ndo.Category.Hook(DoHandleCategoryChanged));
                 }
             }
         }

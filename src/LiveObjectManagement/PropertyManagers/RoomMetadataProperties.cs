@@ -64,6 +64,8 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
             catch(Exception)
             {
                 if (roomid == null) return;
+                // A failed lookup falls back to the initial metadata name, as a missing room does.
+                DoInitDefaultOnlyProps();
             }
         }
 

@@ -474,6 +474,12 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers.Conten
                     spotAngleOuterDef = null;
                 }
             }).DisposeOnDestroy(this);
+            // Spot angle definitions still held at destroy are removed with the object.
+            this.ExecOnDestroy(() =>
+            {
+                spotAngleInnerDef?.Dispose();
+                spotAngleOuterDef?.Dispose();
+            });
 
             container.DefineStringProperty("shadowMode", c.ShadowType.ToString(), PropertyDefs.Objects_ShadowMode_Meta).DisposeOnDestroy(this);
             container.DefineScalarProperty("lightIntensity", c.LightIntensity, PropertyDefs.Objects_LightIntensity_Meta).DisposeOnDestroy(this);
