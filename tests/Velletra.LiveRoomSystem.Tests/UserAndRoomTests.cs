@@ -176,8 +176,8 @@ namespace Velletra.LiveRoomSystem.Tests
                 Assert.False(Listed(bob, "/room/name"));
                 // A failing notify lookup (here: no notify system) falls back to the metadata name.
                 new RoomMetadataProperties(bob.PropertiesRoot, bob.ConnectedRoom.Value.V1, null);
+                Assert.Equal("Meta Name", Str(bob, "/room/name"));
             });
-            await room.Eventually(() => Listed(bob, "/room/name") && Str(bob, "/room/name") == "Meta Name");
         }
     }
 }
