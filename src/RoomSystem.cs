@@ -299,13 +299,13 @@ namespace Velletra.LiveRoomSystem
            {
                 loading = true;
                 
-                ((Setting<RoomMetadata>)this.connectedRoom).Value = e.RoomMetadata;
+                this.connectedRoom.Value = e.RoomMetadata;
                 
                 if (roomMetadataProperties == null && Options.SetupRoomMetadataProperties) {
                     roomMetadataProperties = new RoomMetadataProperties(this.PropertiesRoot,e.RoomMetadata.V1,Environment.NotifySystem);
                 }
 
-                ((Setting<RoomSystemStatus>)systemStatus).Value = new RoomSystemStatus
+                systemStatus.Value = new RoomSystemStatus
                 { Status = RoomSystemStatusEnum.ProcessingInitialState };
 
                 lifecycleHooks.ForEach(h=>h.OnJournalBeginningProcessing());
@@ -413,7 +413,7 @@ namespace Velletra.LiveRoomSystem
                {
                    LiveJournal.ConcludeReceivingJournalSections();
 
-                   ((Setting<RoomSystemStatus>)systemStatus).Value = new RoomSystemStatus { Status = RoomSystemStatusEnum.Live };
+                   systemStatus.Value = new RoomSystemStatus { Status = RoomSystemStatusEnum.Live };
 
                    lifecycleHooks.ForEach(h=>h.OnJournalReceived());
                    
