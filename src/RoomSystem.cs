@@ -197,18 +197,18 @@ namespace Velletra.LiveRoomSystem
                     
                     // Rights are evaluated by policy for both the organization role and the room
                     // role.
-                    var v = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:videoRecv", policyContext);
-                    var a = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:audioRecv", policyContext);
-                    var v1 = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:cameraInput", policyContext);
-                    var a1 = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:streamInput", policyContext);
-                    var a2 = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:voiceInput", policyContext);
+                    var videoRecv = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:videoRecv", policyContext);
+                    var audioRecv = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:audioRecv", policyContext);
+                    var cameraInput = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:cameraInput", policyContext);
+                    var streamInput = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:streamInput", policyContext);
+                    var voiceInput = Environment.PolicyEvaluator.EvaluatePolicy("space:communications:voiceInput", policyContext);
                     // Sending uses voiceInput together with cameraInput and streamInput combined
                     // by AND. Receiving pairs audioRecv with videoRecv. Both are live settings, so
                     // policy changes reach the user without rebinding.
-                    var va1 = new MultiWrappedSettingAnd(v1.LiveValue, a1.LiveValue);
-                    var va  = new MultiTranslatingSetting<bool, bool, RtcModeEnum>(a2.LiveValue, va1, ModeEnumExtensions.From);
-                    var av = new MultiTranslatingSetting<bool, bool, RtcModeEnum>(a.LiveValue, v.LiveValue, ModeEnumExtensions.From);
-                    lu.BindRtcAllowances(va, av);
+                    var cameraAndStreamInput = new MultiWrappedSettingAnd(cameraInput.LiveValue, streamInput.LiveValue);
+                    var sendAllowance = new MultiTranslatingSetting<bool, bool, RtcModeEnum>(voiceInput.LiveValue, cameraAndStreamInput, ModeEnumExtensions.From);
+                    var receiveAllowance = new MultiTranslatingSetting<bool, bool, RtcModeEnum>(audioRecv.LiveValue, videoRecv.LiveValue, ModeEnumExtensions.From);
+                    lu.BindRtcAllowances(sendAllowance, receiveAllowance);
                 }
                 // The undo stack must know the local connection id to tell local operations from
                 // remote ones.
@@ -234,16 +234,16 @@ namespace Velletra.LiveRoomSystem
             if (Environment.ServerContentManager != null)
             {
                 journalCacheKey = Environment.ServerContentManager.JournalCache.GetCacheKeyForRoomAndFilter(sessionId,OriginalJournalRequestInfo);
-                var foader = Environment.ServerContentManager.JournalCache.LookupCachedIdentAndTimestampForCacheKey(journalCacheKey);
-                if (foader != null)
+                var cachedIdentAndTime = Environment.ServerContentManager.JournalCache.LookupCachedIdentAndTimestampForCacheKey(journalCacheKey);
+                if (cachedIdentAndTime != null)
                 {                                                
                     // Only the cache ident and time are added. The include, exclude and unfiltered
                     // settings are copied from the original request so the server applies the same
                     // filter the cache was built with.
                     CacheIncludedJournalRequestInfo = new JournalRequestInfo
                     {
-                        CacheIdent = foader.Item1,
-                        CacheTime = foader.Item2,
+                        CacheIdent = cachedIdentAndTime.Item1,
+                        CacheTime = cachedIdentAndTime.Item2,
                         PropertyPathsIncluded = { OriginalJournalRequestInfo.PropertyPathsIncluded},
                         PropertyPathsExcluded = {OriginalJournalRequestInfo.PropertyPathsExcluded},
                         Unfiltered = OriginalJournalRequestInfo.Unfiltered
