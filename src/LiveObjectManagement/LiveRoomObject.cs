@@ -31,11 +31,11 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement
             this.seq = new TaskSequence(rs.Scheduler);
             this.objectRootId = objectContextPath;
             this.objectProps = rs.PropertiesRoot.SearchForContainer(objectRootId);
-            ((IRoomObjectsEnvironment)rs.Environment).EngineConnector.MakeTransform(objectProps);
+            rs.Environment.EngineConnector.MakeTransform(objectProps);
 
             // On destroy, releases the engine transform made for this object's absolute id,
             // pairing MakeTransform above.
-            this.ExecOnDestroy(() => ((IRoomObjectsEnvironment)rs.Environment).EngineConnector.DisposeOfId(objectProps.AbsoluteId));
+            this.ExecOnDestroy(() => rs.Environment.EngineConnector.DisposeOfId(objectProps.AbsoluteId));
         }
 
         /// <summary>

@@ -46,10 +46,10 @@ namespace Velletra.LiveRoomSystem.Systems
             this.roomSystem = rs;
             
             this.propsRoot = propsRoot;
-            ((IRoomObjectsEnvironment)roomSystem.Environment).EngineConnector.Setup(propsRoot);
+            roomSystem.Environment.EngineConnector.Setup(propsRoot);
 
             // Registers the release of the props root for destroy, pairing the Setup call above.
-            this.ExecOnDestroy(() => ((IRoomObjectsEnvironment)roomSystem.Environment).EngineConnector.DisposeOfPropsRoot());
+            this.ExecOnDestroy(() => roomSystem.Environment.EngineConnector.DisposeOfPropsRoot());
 
             if (rs.Options.SetupRoomUnityAppProperties)
             {
