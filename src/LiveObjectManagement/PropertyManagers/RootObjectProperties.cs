@@ -15,8 +15,6 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
     {
         public RootObjectProperties(PropertySetManager objectProps)
         {
-            var containerProps = objectProps;
-
             objectProps.DefineStringProperty("type", "object", PropertyDefs.PropertyContext_Type_Meta).DisposeOnDestroy(this);
             objectProps.DefineStringProperty("objecttype", "unknown", PropertyDefs.PropertyContext_ObjectType_Meta).DisposeOnDestroy(this);
             objectProps.DefineStringProperty("name", "Object", PropertyDefs.Objects_Name_Meta).DisposeOnDestroy(this);
@@ -24,7 +22,7 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
             objectProps.DefineTransformProperty("transform", new TransformComplete() { startData = new TransformDataSRT() }, PropertyDefs.Objects_Transform_Meta).DisposeOnDestroy(this);
 
             // The context records this set's absolute id as the root object's id.
-            this.DisposeAlso(containerProps.AddContext(new RootObjectPropertyContainerContext(objectProps.AbsoluteId)));
+            this.DisposeAlso(objectProps.AddContext(new RootObjectPropertyContainerContext(objectProps.AbsoluteId)));
         }
     }
 }
