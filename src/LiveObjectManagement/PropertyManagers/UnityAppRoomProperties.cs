@@ -17,7 +17,7 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
             //fog
             roomProps.DefineBooleanProperty("fog", false, RoomPropertyDefs.Room_Fog_Meta).DisposeOnDestroy(this);
             // Fog defaults to white at density 1 but stays off until "fog" is set true.
-            roomProps.DefineColorProperty("fogColor", new Color4F(1, 1, 1, 1), RoomPropertyDefs.Room_Fog_Color_Primary_Meta).DisposeOnDestroy(this);
+            roomProps.DefineColorProperty("fogColor", Color4F.White, RoomPropertyDefs.Room_Fog_Color_Primary_Meta).DisposeOnDestroy(this);
             roomProps.DefineScalarProperty("fogDensity", 1, RoomPropertyDefs.Room_Fog_Density_Meta).DisposeOnDestroy(this);
 
             //skybox
