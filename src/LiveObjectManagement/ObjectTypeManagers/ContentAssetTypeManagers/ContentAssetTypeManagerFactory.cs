@@ -22,11 +22,11 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers.Conten
         /// <summary>
         /// Null means no manager for this category; callers must handle it.
         /// </summary>
-        public static IContentAssetTypeManager ConstructFor(INotifyDataObject ndo, PropertySetManager objectProps, RoomSystem env)
+        public static IContentAssetTypeManager ConstructFor(INotifyDataObject ndo, PropertySetManager objectProps, RoomSystem rs)
         {
             if (ndo.Category.Value == Comm.Comm.LiveTypes.ObjectCategoryEnum.HoloWorldAssetCategory)
             {
-                return new ContentAssetTextureTypeManager(objectProps, env);
+                return new ContentAssetTextureTypeManager(objectProps, rs);
             }
 
             return null;

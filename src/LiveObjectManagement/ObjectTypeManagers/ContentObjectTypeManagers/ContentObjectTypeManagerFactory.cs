@@ -25,15 +25,15 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers.Conten
             return false;
         }
 
-        public static IContentObjectTypeManager ConstructFor(INotifyDataObject ndo, PropertySetManager objectProps, RoomSystem env)
+        public static IContentObjectTypeManager ConstructFor(INotifyDataObject ndo, PropertySetManager objectProps, RoomSystem rs)
         {
             if (ndo.Category.Value == Comm.Comm.LiveTypes.ObjectCategoryEnum.HoloWorldContentCategory)
             {
-                return new ContentObjectHoloTypeManager(objectProps, env);
+                return new ContentObjectHoloTypeManager(objectProps, rs);
             }
             else if (ndo.Category.Value == Comm.Comm.LiveTypes.ObjectCategoryEnum.HoloWorldScriptCategory)
             {
-                return new ContentObjectScriptTypeManager(objectProps, env);
+                return new ContentObjectScriptTypeManager(objectProps, rs);
             }
 
             // Null signals that no content manager exists for this category; callers must check.
