@@ -64,36 +64,33 @@ namespace Velletra.LiveRoomSystem.Systems
         /// </summary>
         private void LocalUserArrived(Comm.Comm.LiveApi.ISessionCommunicationLocalUser lu)
         {
+            DisposeControlPropertiesHooks();
+
+            // Cleared before rebinding, so nothing from the previous user is visible while the
+            // new properties load, or for good once the user is null.
+            controlledView.Value = new Maybe<TransformProp.TransformComplete>(default, default);
+            controlledBody.Value = new Maybe<TransformProp.TransformComplete>(default, default);
+            controlledHead.Value = new Maybe<TransformProp.TransformComplete>(default, default);
+
+            controlledAnimationState.Value = new Maybe<string>(default, default);
+
+            if (lu != null)
             {
-                DisposeControlPropertiesHooks();
+                // The four properties live under this user's connection-specific "control"
+                // path, so they must be found again whenever the connection changes.
+                var controlPath = PropertyDefs.UserProperty(lu.ConnectionId, "control");
 
-                // Cleared before rebinding, so nothing from the previous user is visible while the
-                // new properties load, or for good once the user is null.
-                controlledView.Value = new Maybe<TransformProp.TransformComplete>(default, default);
-                controlledBody.Value = new Maybe<TransformProp.TransformComplete>(default, default);
-                controlledHead.Value = new Maybe<TransformProp.TransformComplete>(default, default);
+                var controlPropView = propRoot.SearchForTransformProperty(controlPath.Push("view"));
+                controlPropertiesHooks.Add(controlPropView.BindMaybe(ControlView_Updated));
 
-                controlledAnimationState.Value = new Maybe<string>(default, default);
+                var controlPropBody = propRoot.SearchForTransformProperty(controlPath.Push("body"));
+                controlPropertiesHooks.Add(controlPropBody.BindMaybe(ControlBody_Updated));
 
-                if (lu != null)
-                {
-                    // The four properties live under this user's connection-specific "control"
-                    // path, so they must be found again whenever the connection changes.
-                    var controlPath = PropertyDefs.UserProperty(lu.ConnectionId, "control");
+                var controlPropHead = propRoot.SearchForTransformProperty(controlPath.Push("head"));
+                controlPropertiesHooks.Add(controlPropHead.BindMaybe(ControlHead_Updated));
 
-                    var controlPropView = propRoot.SearchForTransformProperty(controlPath.Push("view"));
-                    controlPropertiesHooks.Add(controlPropView.BindMaybe(ControlView_Updated));
-
-                    var controlProp = propRoot.SearchForTransformProperty(controlPath.Push("body"));
-                    controlPropertiesHooks.Add(controlProp.BindMaybe(ControlBody_Updated));
-
-                    var controlPropHead = propRoot.SearchForTransformProperty(controlPath.Push("head"));
-                    controlPropertiesHooks.Add(controlPropHead.BindMaybe(ControlHead_Updated));
-
-                    var controlPropAnimState = propRoot.SearchForStringProperty(controlPath.Push("animationState"));
-                    controlPropertiesHooks.Add(controlPropAnimState.BindMaybe(ControlAnimationState_Updated));
-                }
-
+                var controlPropAnimState = propRoot.SearchForStringProperty(controlPath.Push("animationState"));
+                controlPropertiesHooks.Add(controlPropAnimState.BindMaybe(ControlAnimationState_Updated));
             }
         }
 
