@@ -85,11 +85,11 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.ObjectTypeManagers.Conten
                 }
                 
                 //Now that we have all of the dependency information, we load them in in order
-                var lc = new Set<HoloComponentIdentifier>();
+                var visited = new Set<HoloComponentIdentifier>();
                 // The list is materialised up front so loading can proceed without iterating the
                 // holo's live enumeration; the order puts dependencies before the components that
                 // use them.
-                foreach (var node in holo.EnumerateAllChildrenDepthAndDependencyFirst(lc).ToList())
+                foreach (var node in holo.EnumerateAllChildrenDepthAndDependencyFirst(visited).ToList())
                 {
                     try
                     {
