@@ -230,12 +230,12 @@ namespace Velletra.LiveRoomSystem.Systems
 			{
 				// When the metadata is later cleared, the peer receives the literal id "none".
 				watcherDisposal.Also(prop.BaseMeta.Hook(m => {
-					var targetPipe = FindOrBuildYieldPropertyInfo(prop.AbsoluteId);
+					var targetInfo = FindOrBuildYieldPropertyInfo(prop.AbsoluteId);
 					//Make and map a new Scalar id... it might already exist, and we should still emit it
 					if (m != null)
-						targetPipe.MetaId = FindOrAddPropertyDeclMetadata(m);
+						targetInfo.MetaId = FindOrAddPropertyDeclMetadata(m);
 					else
-						targetPipe.MetaId = "none";
+						targetInfo.MetaId = "none";
 				}));
 			}
 
