@@ -450,26 +450,26 @@ public class PeerPropertiesRequestConnection : IDisposable
                 case IScalarProperty scalar:
                     scalar.ClearValue(options.assignId);
                     break;
-                case IStringProperty o:
-                    o.ClearValue(options.assignId);
+                case IStringProperty text:
+                    text.ClearValue(options.assignId);
                     break;
-                case ILinkProperty oProperty:
-                    oProperty.ClearValue(options.assignId);
+                case ILinkProperty link:
+                    link.ClearValue(options.assignId);
                     break;
-                case IBooleanProperty oProperty:
-                    oProperty.ClearValue(options.assignId);
+                case IBooleanProperty boolean:
+                    boolean.ClearValue(options.assignId);
                     break;
-                case IVectorProperty oProperty:
-                    oProperty.ClearValue(options.assignId);
+                case IVectorProperty vector:
+                    vector.ClearValue(options.assignId);
                     break;
-                case IColorProperty oProperty:
-                    oProperty.ClearValue(options.assignId);
+                case IColorProperty color:
+                    color.ClearValue(options.assignId);
                     break;
-                case ITransformProperty oProperty:
-                    oProperty.ClearValue(options.assignId);
+                case ITransformProperty transform:
+                    transform.ClearValue(options.assignId);
                     break;
-                case IJsonProperty oProperty:
-                    oProperty.ClearValue(options.assignId);
+                case IJsonProperty json:
+                    json.ClearValue(options.assignId);
                     break;
             }
 
