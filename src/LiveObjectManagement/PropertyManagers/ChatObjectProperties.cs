@@ -25,7 +25,7 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
 
     /// <summary>
     /// View model for a single chat or transcription entry. All derived values come from the latest
-    /// entry held in init, so calling Update refreshes them.
+    /// entry, so calling Update refreshes them.
     /// </summary>
     public class ChatObjectProperties : APropertyBoundComponent, IChatViewModel
     {
@@ -56,7 +56,7 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
         /// Begins as null until Update runs in the constructor, so the selectors here use ?. to
         /// cope with a missing entry. The one exception is CreateTime.
         /// </summary>
-        private Setting<ContentTypeChatEntry> init = new Setting<ContentTypeChatEntry>(null);
+        private Setting<ContentTypeChatEntry> entry = new Setting<ContentTypeChatEntry>(null);
         /// <summary>
         /// Begins empty and is filled in asynchronously by GetLocalUser. Until it arrives,
         /// CreatorIsLocalUser compares against "".
@@ -81,7 +81,7 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
             ChatType = c.ChatType;
             OpConnectionId = opConnectionId;
             
-            CreatorId = new TranslatingSetting<ContentTypeChatEntry, string>(init, a => a?.CreatorId);
+            CreatorId = new TranslatingSetting<ContentTypeChatEntry, string>(entry, a => a?.CreatorId);
 
             // A change to the creator id triggers a new user lookup, and the name and picture URL
             // are both derived from that lookup.
@@ -107,15 +107,15 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
 
             //in case textsource changes while type manager exists, make sure we update that
 
-            this.DisposeAlso(propContainer.DefineStringPropertyDynamic("text", new TranslatingSetting<ContentTypeChatEntry, string>(init, i => i?.ChatText), PropertyDefs.Objects_Text_Meta));
+            this.DisposeAlso(propContainer.DefineStringPropertyDynamic("text", new TranslatingSetting<ContentTypeChatEntry, string>(entry, i => i?.ChatText), PropertyDefs.Objects_Text_Meta));
             
             // TextSource is read back from the "text" property instead of straight from the entry,
             // so it follows whatever value the property system resolves.
             TextSource = propContainer.GetStringProperty("text").Current.Translating(v => v.Value);
             
-            // This selector has no null guard, so it relies on init already being set, which the
+            // This selector has no null guard, so it relies on entry already being set, which the
             // earlier Update call does.
-            CreateTime = new TranslatingSetting<ContentTypeChatEntry, DateTime>(init, i => i.TimeCreated);
+            CreateTime = new TranslatingSetting<ContentTypeChatEntry, DateTime>(entry, i => i.TimeCreated);
             LastUpdate = CreateTime; //full update there is only one value of type 'last update' it should be this create time at this point
 
             // If no translation language is configured, the view always counts as up to date and
@@ -152,7 +152,7 @@ namespace Velletra.LiveRoomSystem.LiveObjectManagement.PropertyManagers
 
         public void Update(ContentTypeChatEntry c)
         {
-            this.init.Value = c;
+            this.entry.Value = c;
         }
         
         /// <summary>
